@@ -112,10 +112,10 @@ public sealed class LaunchDirector : ILaunchDirector
             _logger.LogInformation("Launcher update is required.");
 
             var launcherUpdatePlan = new LaunchPlan(
-                needsUpdater: true,
-                needInstallMinecraft: false,
-                needInstallNeoforge: false,
-                needSyncMods: false,
+                launcherNeedsUpdate: true,
+                minecraftNeedsInstallOrUpdate: false,
+                neoforgeNeedsInstallOrUpdate: false,
+                modsNeedSync: false,
                 needAuthenticating: false);
 
             ApplyPlan(launcherUpdatePlan);
@@ -151,10 +151,10 @@ public sealed class LaunchDirector : ILaunchDirector
             _options.ForceReinstall || DoModsNeedSync(manifest, environment);
 
         var plan = new LaunchPlan(
-            needsUpdater: false,
-            needInstallMinecraft: minecraftNeedsInstallOrUpdate,
-            needInstallNeoforge: neoforgeNeedsInstallOrUpdate,
-            needSyncMods: modsNeedSync,
+            launcherNeedsUpdate: false,
+            minecraftNeedsInstallOrUpdate: minecraftNeedsInstallOrUpdate,
+            neoforgeNeedsInstallOrUpdate: neoforgeNeedsInstallOrUpdate,
+            modsNeedSync: modsNeedSync,
             needAuthenticating: needAuthenticating);
 
         _logger.LogInformation(

@@ -103,7 +103,7 @@ public sealed class GameLaunchService : IGameLaunchService
             .CreateProcessAsync(_gameOptions.LaunchVersion, launchOptions)
             .ConfigureAwait(false);
 
-        _logger.LogInformation("Minecraft process was created successfully. ProcessId: {ProcessId}", process.Id);
+        _logger.LogInformation("Minecraft process was created successfully. FileName: {FileName}", process.StartInfo.FileName);
 
         ProcessWrapper processWrapper = new(process);
 

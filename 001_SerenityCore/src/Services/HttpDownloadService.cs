@@ -97,14 +97,14 @@ namespace SerenityCore.Services
                     statusMessage: "File already present and valid."));
 
                 return new DownloadResult(
-                    destinationPath: destinationPath,
+                    filePath: destinationPath,
                     outcome: DownloadOutcome.SkippedAlreadyValid,
-                    isVerified: true,
+                    hashVerified: true,
                     bytesDownloaded: 0);
             }
 
             // Read after the skip check: true here means a file exists that failed verification,
-            // which makes the outcome Redownloaded rather than Downloaded.
+            // which makes the outcome ReplacedInvalid rather than Downloaded.
             bool destinationExisted = File.Exists(destinationPath);
             // The temp file sits beside the destination so the final move stays on the same
             // volume; a partial or unverified download never overwrites the existing file.
@@ -258,7 +258,7 @@ namespace SerenityCore.Services
                             statusMessage: "Download complete."));
 
                         DownloadOutcome outcome = destinationExisted
-                            ? DownloadOutcome.Redownloaded
+                            ? DownloadOutcome.ReplacedInvalid
                             : DownloadOutcome.Downloaded;
 
                         _logger.LogInformation(
@@ -268,9 +268,9 @@ namespace SerenityCore.Services
                             totalDownloaded);
 
                         return new DownloadResult(
-                            destinationPath: destinationPath,
+                            filePath: destinationPath,
                             outcome: outcome,
-                            isVerified: true,
+                            hashVerified: true,
                             bytesDownloaded: totalDownloaded);
                     },
                     $"download:{fileName}",

@@ -45,7 +45,7 @@ namespace SerenityCore.Services
             // The version strings here are fixed and do not come from the disk. Only the mods
             // manifest is actually read.
             return new InstallEnvironment(
-                platform: GetCurrentPlatform(),
+                osPlatform: GetCurrentPlatform(),
                 minecraftInstalled: true,
                 minecraftVersion: "26.1",
                 neoforgedInstalled: true,

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SerenityCore.Utilities.Converters;
@@ -25,7 +24,6 @@ public class LauncherManifestDto
     /// Gets or sets the SHA512 Signature
     /// </summary>
     [JsonProperty(PropertyName = "sha512Hash", Required = Required.Always)]
-    [JsonConverter(typeof(StringConverter))]
     public string Sha512Hash { get; set; }
 
     /// <summary>
