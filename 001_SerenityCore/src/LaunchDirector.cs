@@ -40,6 +40,10 @@ public sealed class LaunchDirector : ILaunchDirector
     private readonly IAuthService _authService;
     private readonly LauncherOptions _options;
     private readonly ILogger<LaunchDirector> _logger;
+    /// <summary>
+    /// The forced steps already run by the current install or update, so each runs once.
+    /// </summary>
+    private readonly HashSet<LaunchState> _forcedStepsDone = new();
 
     /// <summary>
     /// Indicates whether the current launcher plan allows the game to be launched.
@@ -138,17 +142,17 @@ public sealed class LaunchDirector : ILaunchDirector
         // installed "1.21" still counts as out of date. A missing install counts as out of date
         // regardless of the stored version.
         var minecraftNeedsInstallOrUpdate =
-            _options.ForceReinstall
+            IsForced(LaunchState.InstallMinecraft)
             || !environment.MinecraftInstalled
             || !string.Equals(environment.MinecraftVersion, manifest.MinecraftVersion, StringComparison.OrdinalIgnoreCase);
 
         var neoforgeNeedsInstallOrUpdate =
-            _options.ForceReinstall
+            IsForced(LaunchState.InstallNeoforge)
             || !environment.NeoforgedInstalled
             || !string.Equals(environment.NeoforgedVersion, manifest.NeoforgedVersion, StringComparison.OrdinalIgnoreCase);
 
         var modsNeedSync =
-            _options.ForceReinstall || DoModsNeedSync(manifest, environment);
+            IsForced(LaunchState.SyncMods) || DoModsNeedSync(manifest, environment);
 
         var plan = new LaunchPlan(
             launcherNeedsUpdate: false,
@@ -185,6 +189,7 @@ public sealed class LaunchDirector : ILaunchDirector
         // Cleared on every run so a flag left over from an earlier handoff does not carry into
         // this one.
         IsUpdatingLauncher = false;
+        _forcedStepsDone.Clear();
 
         _logger.LogInformation("Starting install or update workflow.");
 
@@ -198,7 +203,8 @@ public sealed class LaunchDirector : ILaunchDirector
         // Each pass handles only the single state the plan reports, then re-evaluates from
         // scratch, so work happens one step at a time in whatever priority LaunchPlan.State gives.
         // If a step finishes without changing what EvaluateAsync sees, the same state comes back
-        // and the loop keeps repeating it; only cancellation or an exception ends it then.
+        // and the loop keeps repeating it; only cancellation or an exception ends it then. A step
+        // forced by ForceReinstall is recorded once it has run, so it is not forced again.
         while (!plan.CanRun)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -368,7 +374,10 @@ public sealed class LaunchDirector : ILaunchDirector
 
             // Re-evaluation is what moves the loop forward; the steps never mark their own work as
             // done, so the next state always comes from the freshly detected environment and
-            // manifest.
+            // manifest, apart from the forced steps recorded here.
+            if (_options.ForceReinstall)
+                _forcedStepsDone.Add(plan.State);
+
             plan = await EvaluateAsync(cancellationToken).ConfigureAwait(false);
         }
 
@@ -383,8 +392,8 @@ public sealed class LaunchDirector : ILaunchDirector
                                   .ConfigureAwait(false);
         }
 
-        // This evaluation runs against the same _options instance, so if ForceReinstall is still
-        // true there, every install and sync flag is set again and the check below throws.
+        // If ForceReinstall is still true in _options, the forced steps already run here are not
+        // forced again, so this evaluation sees only what is really missing.
         plan = await EvaluateAsync(cancellationToken).ConfigureAwait(false);
 
         // Guards against the settings reset above leaving the plan non-runnable; the caller gets
@@ -596,6 +605,12 @@ public sealed class LaunchDirector : ILaunchDirector
         // same hash and size. An empty manifest with no installed mods also lands here.
         return false;
     }
+
+    /// <summary>
+    /// True when ForceReinstall forces this step and the current run has not yet run it.
+    /// </summary>
+    private bool IsForced(LaunchState step)
+        => _options.ForceReinstall && !_forcedStepsDone.Contains(step);
 
     /// <summary>
     /// Applies a launch plan to the current director state.

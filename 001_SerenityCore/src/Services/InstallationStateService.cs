@@ -356,9 +356,10 @@ namespace SerenityCore.Services
                 if (IsNeoForgeVersion(jsonId, inheritsFrom))
                 {
                     // The first NeoForge entry in sorted order wins, and later ones are only
-                    // logged.
+                    // logged. The loader's id "neoforge-<version>" is kept as the bare version,
+                    // the form the manifest gives.
                     if (detectedNeoForgeVersion is null)
-                        detectedNeoForgeVersion = jsonId;
+                        detectedNeoForgeVersion = Regex.Replace(jsonId, "^neoforge-", string.Empty, RegexOptions.IgnoreCase);
 
                     // The game version is taken from the loader's parent only while no game
                     // version has yet been found. A plain game folder sorted earlier therefore

@@ -9,14 +9,15 @@ public sealed class ManifestServiceOptions
     
     /// <summary>
     /// Both URIs in Default point to the same file, so the core and launcher manifests are fetched
-    /// from one location.
+    /// from one location; the settings SERENITY_MANIFEST_URL and SERENITY_MANIFEST_SHA512, where
+    /// set, replace the built-in address and hash.
     /// </summary>
     public static ManifestServiceOptions Default { get; } = 
         new ManifestServiceOptions(
-            new Uri("https://git.manifests.example/maintainer/Serenity-Craft-Manifests/raw/branch/main/SerenityManifest.json", UriKind.Absolute),
-            new Uri("https://git.manifests.example/maintainer/Serenity-Craft-Manifests/raw/branch/main/SerenityManifest.json", UriKind.Absolute),
-            SERENITY_HASH,
-            SERENITY_HASH);
+            new Uri(Environment.GetEnvironmentVariable("SERENITY_MANIFEST_URL") ?? "https://git.manifests.example/maintainer/Serenity-Craft-Manifests/raw/branch/main/SerenityManifest.json", UriKind.Absolute),
+            new Uri(Environment.GetEnvironmentVariable("SERENITY_MANIFEST_URL") ?? "https://git.manifests.example/maintainer/Serenity-Craft-Manifests/raw/branch/main/SerenityManifest.json", UriKind.Absolute),
+            Environment.GetEnvironmentVariable("SERENITY_MANIFEST_SHA512") ?? SERENITY_HASH,
+            Environment.GetEnvironmentVariable("SERENITY_MANIFEST_SHA512") ?? SERENITY_HASH);
 
         /// <summary>
         /// Both URIs must be non-null and absolute, and both hashes non-blank; hash length and
