@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using SFB;
 using SerenityCore.Abstractions.Interfaces;
-using SerenityCore.Models.Mods;
 using SerenityCore.Models.Progress;
 using SerenityLauncher.Loggers;
 using SerenityLauncher.Managers;

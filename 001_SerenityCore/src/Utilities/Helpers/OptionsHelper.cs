@@ -11,12 +11,12 @@ namespace SerenityCore.Utilities.Helpers
         /// Callers deconstruct the tuple by position, so changing the order of its elements changes
         /// which options each caller receives.
         /// </summary>
-        public static (LauncherUpdateServiceOptions,
-                       LauncherOptions,
-                       GameOptions,
-                       ManifestServiceOptions,
-                       ModrinthConnectionOptions,
-                       RetryPolicyOptions) GetDefaultOptions()
+        public static (LauncherUpdateServiceOptions launcherUpdateServiceOptions,
+                       LauncherOptions launcherOptions,
+                       GameOptions gameOptions,
+                       ManifestServiceOptions manifestServiceOptions,
+                       ModrinthConnectionOptions modrinthConnectionOptions,
+                       RetryPolicyOptions retryPolicyOptions) GetDefaultOptions()
         {
             LauncherUpdateServiceOptions launcherUpdateServiceOptions =
                 LauncherUpdateServiceOptions.Default;

@@ -60,12 +60,15 @@ public sealed class AppLifetimeScope : LifetimeScope
         .As(typeof(Microsoft.Extensions.Logging.ILogger<>));
 
     builder.Register<PreinstalledFileStore>(Lifetime.Singleton).AsSelf().AsImplementedInterfaces();
+    // The store reaches the application manager through this factory, since the manager needs the
+    // store in turn; both share the one ApplicationManager below.
+    builder.RegisterFactory<ApplicationManager>(container => container.Resolve<ApplicationManager>, Lifetime.Singleton);
 
     builder.Register<ModManager>(Lifetime.Singleton).AsSelf();
 
     // Registered as an entry point so VContainer runs StartAsync at startup, and exposed as
     // IApplicationState so readers see only the manifest state.
-    builder.RegisterEntryPoint<ApplicationManager>(Lifetime.Singleton).As<IApplicationState>();
+    builder.RegisterEntryPoint<ApplicationManager>(Lifetime.Singleton).AsSelf().As<IApplicationState>();
 
     // These components must already exist in the scene hierarchy; they are injected, not created.
     builder.RegisterComponentInHierarchy<ModUpdater>();

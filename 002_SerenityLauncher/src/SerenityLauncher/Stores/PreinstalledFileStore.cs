@@ -14,7 +14,10 @@ namespace SerenityLauncher.Stores
     /// </summary>
     public sealed class PreinstalledFileStore : IFileStore
     {
-        private readonly ApplicationManager _applicationManager;
+        /// <summary>
+        /// Resolved on use, since the application manager needs this store in turn.
+        /// </summary>
+        private readonly Func<ApplicationManager> _applicationManager;
         /// <summary>
         /// Uses the same whitespace rule as EnsureInstallationPathIsSet, so true here means lookups
         /// will not throw.
@@ -22,7 +25,7 @@ namespace SerenityLauncher.Stores
         public bool HasInstallationPath => !string.IsNullOrWhiteSpace(InstallationPath);
         public string InstallationPath { get; private set; }
 
-        public PreinstalledFileStore(ApplicationManager applicationManager)
+        public PreinstalledFileStore(Func<ApplicationManager> applicationManager)
         {
             _applicationManager = applicationManager;
         }
@@ -38,8 +41,8 @@ namespace SerenityLauncher.Stores
             }
 
             InstallationPath = baseDirectoryPath;
-            _applicationManager.ApplicationSettings.InstallationPath = InstallationPath;
-            _applicationManager.SaveApplicationSettings().Forget();
+            _applicationManager().ApplicationSettings.InstallationPath = InstallationPath;
+            _applicationManager().SaveApplicationSettings().Forget();
         }
 
         /// <summary>
@@ -52,7 +55,7 @@ namespace SerenityLauncher.Stores
         }
 
         /// <summary>
-        /// Creating an existing folder does nothing, so repeated calls are harmless. Root, Java,
+        /// Creating an existing folder does nothing, so repeated calls are harmless. BaseDirectory, Java,
         /// JavaRuntime and Game are not created here.
         /// </summary>
         public void CreateDirectories()
@@ -61,11 +64,11 @@ namespace SerenityLauncher.Stores
 
             Directory.CreateDirectory(Get(FolderLocation.Mods));
             Directory.CreateDirectory(Get(FolderLocation.ResourcePacks));
-            Directory.CreateDirectory(Get(FolderLocation.LauncherConfig));
+            Directory.CreateDirectory(Get(FolderLocation.Config));
             Directory.CreateDirectory(Get(FolderLocation.Plugins));
-            Directory.CreateDirectory(Get(FolderLocation.LauncherData));
-            Directory.CreateDirectory(Get(FolderLocation.LauncherManifests));
-            Directory.CreateDirectory(Get(FolderLocation.LauncherTemporary));
+            Directory.CreateDirectory(Get(FolderLocation.Data));
+            Directory.CreateDirectory(Get(FolderLocation.Manifests));
+            Directory.CreateDirectory(Get(FolderLocation.Downloads));
         }
 
         /// <summary>
@@ -78,7 +81,7 @@ namespace SerenityLauncher.Stores
 
             return location switch
             {
-                FolderLocation.Root => InstallationPath,
+                FolderLocation.BaseDirectory => InstallationPath,
                 FolderLocation.Java => Path.Combine(InstallationPath, "Java"),
                 FolderLocation.JavaRuntime => Path.Combine(InstallationPath, "Java", "runtime"),
                 FolderLocation.Game => Path.Combine(InstallationPath, "Game"),
@@ -86,13 +89,13 @@ namespace SerenityLauncher.Stores
                 FolderLocation.Mods => Path.Combine(InstallationPath, "mods"),
                 FolderLocation.ResourcePacks => Path.Combine(InstallationPath, "resourcepacks"),
 
-                FolderLocation.LauncherConfig => Path.Combine(InstallationPath, "Launcher", "Config"),
-                FolderLocation.LauncherTemporary => Path.Combine(InstallationPath, "Launcher", "Temp"),
-                FolderLocation.LauncherManifests => Path.Combine(InstallationPath, "Launcher", "Manifests"),
+                FolderLocation.Config => Path.Combine(InstallationPath, "Launcher", "Config"),
+                FolderLocation.Downloads => Path.Combine(InstallationPath, "Launcher", "Temp"),
+                FolderLocation.Manifests => Path.Combine(InstallationPath, "Launcher", "Manifests"),
 
                 FolderLocation.Plugins => Path.Combine(InstallationPath, "plugins"),
 
-                FolderLocation.LauncherData => Path.Combine(InstallationPath, "Launcher", "Data"),
+                FolderLocation.Data => Path.Combine(InstallationPath, "Launcher", "Data"),
 
                 _ => throw new ArgumentOutOfRangeException(nameof(location), location, "Unknown folder location.")
             };
