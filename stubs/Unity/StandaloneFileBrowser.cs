@@ -2,16 +2,11 @@
 // printed and the next line typed at the console is the chosen folder; a blank line cancels.
 namespace SFB
 {
+    /// <summary>
+    /// A file type filter of the file dialogs; no folder dialog uses one.
+    /// </summary>
     public struct ExtensionFilter
     {
-        public string Name;
-        public string[] Extensions;
-
-        public ExtensionFilter(string filterName, params string[] filterExtensions)
-        {
-            Name = filterName;
-            Extensions = filterExtensions;
-        }
     }
 
     public static class StandaloneFileBrowser
