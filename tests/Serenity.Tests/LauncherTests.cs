@@ -155,6 +155,7 @@ public sealed class LauncherTests : IDisposable
             Update(scene, "Please choose an installation path first.");
             Select(scene, Folder);
             Update(scene, "There was an error loading the latest manifest. Please restart the application.");
+            RunUntil(scene, () => File.Exists(Settings) && File.ReadAllText(Settings).Contains(Folder));
         }
 
         var lookup = "/v2/version_file/" + Support.Sha512("content of a.jar");
