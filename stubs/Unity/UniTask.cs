@@ -43,7 +43,6 @@ namespace Cysharp.Threading.Tasks
         }
     }
 
-    [AsyncMethodBuilder(typeof(UniTaskMethodBuilder<>))]
     public readonly struct UniTask<T>
     {
         internal UniTask(Task<T> task)
@@ -70,32 +69,6 @@ namespace Cysharp.Threading.Tasks
         public void SetStateMachine(IAsyncStateMachine stateMachine) => _builder.SetStateMachine(stateMachine);
 
         public void SetResult() => _builder.SetResult();
-
-        public void SetException(Exception exception) => _builder.SetException(exception);
-
-        public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine
-            => _builder.AwaitOnCompleted(ref awaiter, ref stateMachine);
-
-        public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine
-            => _builder.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
-    }
-
-    public struct UniTaskMethodBuilder<T>
-    {
-        private AsyncTaskMethodBuilder<T> _builder;
-
-        public static UniTaskMethodBuilder<T> Create() => new() { _builder = AsyncTaskMethodBuilder<T>.Create() };
-
-        public UniTask<T> Task => new(_builder.Task);
-
-        public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine
-            => _builder.Start(ref stateMachine);
-
-        public void SetStateMachine(IAsyncStateMachine stateMachine) => _builder.SetStateMachine(stateMachine);
-
-        public void SetResult(T result) => _builder.SetResult(result);
 
         public void SetException(Exception exception) => _builder.SetException(exception);
 

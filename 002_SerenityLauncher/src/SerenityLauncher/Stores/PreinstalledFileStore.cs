@@ -55,7 +55,7 @@ namespace SerenityLauncher.Stores
         }
 
         /// <summary>
-        /// Creating an existing folder does nothing, so repeated calls are harmless. BaseDirectory, Java,
+        /// Creating an existing folder does nothing, so repeated calls are harmless. Root, Java,
         /// JavaRuntime and Game are not created here.
         /// </summary>
         public void CreateDirectories()
