@@ -84,6 +84,9 @@ public class AuthAndSettingsTests
 
         File.WriteAllText(Path.Combine(config, "Game.json"), """{"MinimumRamMb":8192,"MaximumRamMb":4096}""");
         await Assert.ThrowsAsync<InvalidDataException>(() => settings.LoadGameOptionsAsync());
+        // A refused file leaves the options as they were, so later saves still go through.
+        Assert.Equal((1024, 4096), (settings.GameOptions.MinimumRamMb, settings.GameOptions.MaximumRamMb));
+        await settings.SetFullscreenAsync(true);
 
         File.WriteAllText(Path.Combine(config, "Launcher.json"), "{ not json");
         await Assert.ThrowsAsync<InvalidDataException>(() => settings.LoadLauncherOptionsAsync());

@@ -31,6 +31,24 @@ public class ModSyncTests
         Assert.Equal(requests, rig.Server.Requests);
     }
 
+    [Fact]
+    public async Task TheLookedUpFileIsTakenWhenAnotherFileOfItsVersionIsPrimary()
+    {
+        using var rig = new LauncherRig();
+        const string content = "content of x.jar";
+        var other = rig.Server.Add("mods/x-sources.jar", "sources");
+        var entry = rig.ServeMod("x.jar", content, $$$"""
+            {"files":[{"url":"{{{other}}}","primary":true,"size":7,"hashes":{"sha512":"{{{Support.Sha512("sources")}}}"}},
+             {"url":"{{{rig.Server.Url("mods/x.jar")}}}","primary":false,"size":{{{content.Length}}},"hashes":{"sha512":"{{{Support.Sha512(content)}}}"}}]}
+            """);
+        var json = Support.ManifestJson("1.0", "1.21.1", "21.1.1", "[" + entry + "]");
+        var manifest = Newtonsoft.Json.JsonConvert.DeserializeObject<SerenityCore.Models.Manifests.DTO.ManifestDto>(json)!;
+
+        await rig.Mods.ProcessModsAsync(SerenityCore.Utilities.Extensions.MappingExtensions.ToModel(manifest), Environment(new()));
+
+        Assert.Equal(content, File.ReadAllText(rig.ModPath("x.jar")));
+    }
+
     [Theory]
     [InlineData("""{"files":[{"url":"URL","primary":true,"size":SIZE,"hashes":{"sha512":"OTHER"}}]}""")]
     [InlineData("""{"files":[{"url":"URL","primary":true,"size":999,"hashes":{"sha512":"HASH"}}]}""")]

@@ -18,10 +18,10 @@ public sealed class RetryPolicy : IRetryPolicy
     private readonly RetryPolicyOptions _options;
     private readonly ILogger<RetryPolicy> _logger;
     /// <summary>
-    /// One shared Random for all instances; System.Random is not thread-safe, so concurrent retries
-    /// share its state.
+    /// One shared Random for all instances; Random.Shared is thread-safe, so concurrent retries
+    /// can share it.
     /// </summary>
-    private static readonly Random _random = new Random();
+    private static readonly Random _random = Random.Shared;
 
     public RetryPolicy(
         RetryPolicyOptions options,

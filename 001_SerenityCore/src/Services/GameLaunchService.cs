@@ -99,7 +99,7 @@ public sealed class GameLaunchService : IGameLaunchService
 
         // Resolves the NeoForge profile by its launch version id and builds the command line with
         // the session and sizes below.
-        Process process = await launcher
+        using Process process = await launcher
             .CreateProcessAsync(_gameOptions.LaunchVersion, launchOptions)
             .ConfigureAwait(false);
 

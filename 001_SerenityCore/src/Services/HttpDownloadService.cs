@@ -238,9 +238,9 @@ namespace SerenityCore.Services
                             "Hash verification succeeded for {FileName}. Replacing destination file with downloaded content.",
                             fileName);
 
-                        // Runs while fileStream is still open with FileShare.None, because its
-                        // using scope ends only when the delegate returns; the move depends on how
-                        // the platform treats an open handle.
+                        // Closed before the move: an open handle with FileShare.None makes the
+                        // move fail on Windows after the destination was already deleted.
+                        await fileStream.DisposeAsync().ConfigureAwait(false);
                         ReplaceDestinationFile(tempFilePath, destinationPath);
 
                         double? finalBytesPerSecond = null;

@@ -209,9 +209,9 @@ namespace SerenityCore.Services
 
             try
             {
-                // The started process is neither awaited nor disposed, and this method returns as
-                // soon as the process has started.
-                Process? process = Process.Start(processStartInfo);
+                // The started process is not awaited, and this method returns as soon as the
+                // process has started; disposing releases only the handle, not the process.
+                using Process? process = Process.Start(processStartInfo);
 
                 if (process is null)
                 {

@@ -212,10 +212,12 @@ namespace SerenityCore.Services
                         throw new System.IO.InvalidDataException($"The mod metadata response for '{fileEntry.FileName}' did not contain any files.");
                     }
 
-                    // Prefers the file flagged "primary" and falls back to the first object in the
+                    // Prefers the file whose hash is the one looked up, since a version may hold
+                    // several files, then the file flagged "primary", then the first object in the
                     // array. Entries that are not JSON objects are ignored, so an array with no
                     // objects ends up at the null check below.
-                    var selectedFile = filesArray.OfType<JObject>().FirstOrDefault(file => file.Value<bool?>("primary") == true)
+                    var selectedFile = filesArray.OfType<JObject>().FirstOrDefault(file => string.Equals((file["hashes"] as JObject)?.Value<string>("sha512"), fileEntry.Sha512Hash, StringComparison.OrdinalIgnoreCase))
+                                       ?? filesArray.OfType<JObject>().FirstOrDefault(file => file.Value<bool?>("primary") == true)
                                        ?? filesArray.OfType<JObject>().FirstOrDefault();
 
                     if (selectedFile is null)

@@ -297,30 +297,42 @@ public sealed class SettingsService : ISettingsService
             source.ScreenHeight,
             source.Fullscreen);
 
-        GameOptions.LaunchVersion = string.IsNullOrWhiteSpace(source.LaunchVersion)
+        // The values are worked out and validated on a copy first, so a refused file leaves the
+        // shared instance as it was.
+        var applied = new GameOptions();
+
+        applied.LaunchVersion = string.IsNullOrWhiteSpace(source.LaunchVersion)
             ? null
             : source.LaunchVersion.Trim();
 
-        GameOptions.MinimumRamMb = source.MinimumRamMb > 0
+        applied.MinimumRamMb = source.MinimumRamMb > 0
             ? source.MinimumRamMb
             : GameOptions.Default.MinimumRamMb;
 
-        GameOptions.MaximumRamMb = source.MaximumRamMb > 0
+        applied.MaximumRamMb = source.MaximumRamMb > 0
             ? source.MaximumRamMb
             : GameOptions.Default.MaximumRamMb;
 
-        GameOptions.ScreenWidth = source.ScreenWidth > 0
+        applied.ScreenWidth = source.ScreenWidth > 0
             ? source.ScreenWidth
             : GameOptions.Default.ScreenWidth;
 
-        GameOptions.ScreenHeight = source.ScreenHeight > 0
+        applied.ScreenHeight = source.ScreenHeight > 0
             ? source.ScreenHeight
             : GameOptions.Default.ScreenHeight;
 
-        GameOptions.Fullscreen = source.Fullscreen;
+        applied.Fullscreen = source.Fullscreen;
         // Even after the fallbacks, a loaded minimum above the loaded maximum (for example 8192
-        // and 4096) still fails here with InvalidDataException.
-        ValidateGameOptions(GameOptions);
+        // and 4096) still fails here with InvalidDataException, before the shared instance is
+        // touched.
+        ValidateGameOptions(applied);
+
+        GameOptions.LaunchVersion = applied.LaunchVersion;
+        GameOptions.MinimumRamMb = applied.MinimumRamMb;
+        GameOptions.MaximumRamMb = applied.MaximumRamMb;
+        GameOptions.ScreenWidth = applied.ScreenWidth;
+        GameOptions.ScreenHeight = applied.ScreenHeight;
+        GameOptions.Fullscreen = applied.Fullscreen;
 
         _logger.LogDebug("Game options were applied successfully.");
     }

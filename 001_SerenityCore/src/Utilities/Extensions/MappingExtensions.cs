@@ -114,12 +114,13 @@ namespace SerenityCore.Utilities.Extensions
                 throw new ArgumentNullException(nameof(model));
             }
 
-            // Only the versions and the file list are set on the DTO.
             return new ManifestDto
             {
                 SerenityVersion = model.SerenityVersion,
                 MinecraftVersion = model.MinecraftVersion,
                 NeoforgedVersion = model.NeoforgedVersion,
+                ServerUrl = model.ServerUrl,
+                ServerPort = model.ServerPort,
                 Files = model.Files
                     .Select(file => file.ToDto())
                     .ToList()

@@ -33,7 +33,7 @@ public sealed class ManifestDto
     /// A JSON null cannot go into an int, so this key needs a number in practice.
     /// </summary>
     [JsonProperty(PropertyName = "serverPort", Required = Required.AllowNull)]
-    public int ServerPort { get; private set; }
+    public int ServerPort { get; set; }
     
     [JsonProperty(PropertyName = "files", Required = Required.Always)]
     public List<ModFileEntryDto> Files { get; set; } = new List<ModFileEntryDto>();
