@@ -238,14 +238,14 @@ namespace SerenityCore.Services
         {
             // Windows looks for javaw.exe, the console-less launcher, while Linux and macOS look
             // for a plain java file. Both live under the bin folder of the managed runtime folder.
-            string _platform = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? @"javaw.exe" : @"java";
-            string _javaFolder = _fileStore.Get(FolderLocation.JavaRuntime);
-            string _javaExe = Path.Combine(_javaFolder, @"bin", _platform);
-            if (!File.Exists(_javaExe))
+            string javaExecutableName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? @"javaw.exe" : @"java";
+            string javaFolder = _fileStore.Get(FolderLocation.JavaRuntime);
+            string javaExecutablePath = Path.Combine(javaFolder, @"bin", javaExecutableName);
+            if (!File.Exists(javaExecutablePath))
             {
                 _logger.LogDebug(
                     "Managed Java executable was not found at {JavaPath}.",
-                    _javaExe);
+                    javaExecutablePath);
 
                 javaPath = null;
                 return false;
@@ -253,9 +253,9 @@ namespace SerenityCore.Services
 
             _logger.LogDebug(
                 "Managed Java executable was found at {JavaPath}.",
-                _javaExe);
+                javaExecutablePath);
 
-            javaPath = _javaExe;
+            javaPath = javaExecutablePath;
             return true;
         }
 
@@ -404,13 +404,13 @@ namespace SerenityCore.Services
         /// <returns>The full path to the versions directory.</returns>
         private string GetVersionsPath()
         {
-            var gamePath = Path.Combine(_fileStore.Get(FolderLocation.Game), VERSIONS_FOLDER_NAME);
+            var versionsPath = Path.Combine(_fileStore.Get(FolderLocation.Game), VERSIONS_FOLDER_NAME);
 
             _logger.LogDebug(
                 "Resolved versions path to {VersionsPath}.",
-                gamePath);
+                versionsPath);
 
-            return gamePath;
+            return versionsPath;
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ public sealed class ApplicationManager : IAsyncStartable, IApplicationState
   /// </summary>
   private static string[] GetCandidateInstallationPaths()
   {
-    string appData = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
     return Application.platform switch
@@ -62,18 +62,18 @@ public sealed class ApplicationManager : IAsyncStartable, IApplicationState
 
       RuntimePlatform.OSXEditor or RuntimePlatform.OSXPlayer =>
       [
-              Path.Combine(appData, "Library", "Application Support", "ModrinthApp", "profiles", "Serenity Craft"),
-              Path.Combine(appData, "Library", "Application Support", "PrismLauncher", "instances", "Serenity Craft", "minecraft"),
+              Path.Combine(userProfile, "Library", "Application Support", "ModrinthApp", "profiles", "Serenity Craft"),
+              Path.Combine(userProfile, "Library", "Application Support", "PrismLauncher", "instances", "Serenity Craft", "minecraft"),
           ],
 
       RuntimePlatform.LinuxEditor or RuntimePlatform.LinuxPlayer =>
       [
               Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME") is var xdgDataHome && !string.IsNullOrWhiteSpace(xdgDataHome)
                 ? xdgDataHome
-                : Path.Combine(appData, ".local", "share"),
+                : Path.Combine(userProfile, ".local", "share"),
                 "ModrinthApp", "profiles", "Serenity Craft"),
 
-              Path.Combine(appData, ".local", "share", "PrismLauncher", "instances", "Serenity Craft", "minecraft"),
+              Path.Combine(userProfile, ".local", "share", "PrismLauncher", "instances", "Serenity Craft", "minecraft"),
           ],
 
       _ => Array.Empty<string>(),

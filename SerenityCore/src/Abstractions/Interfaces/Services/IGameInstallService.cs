@@ -16,10 +16,10 @@ public interface IGameInstallService
     /// <param name="manifest">The remote Serenity manifest.</param>
     /// <param name="environment">The current installation environment.</param>
     /// <param name="cancellationToken">The cancellation token to cancel execution.</param>
-    /// <param name="minecraftProgess">An optional handler used to receive installation progress reporting.</param>
+    /// <param name="minecraftProgress">An optional handler used to receive installation progress reporting.</param>
     /// <param name="byteProgress">An optional handler used to receive byte progress reporting.</param>
     Task EnsureMinecraftInstalledAsync(ManifestModel manifest, InstallEnvironment environment,
-        CancellationToken cancellationToken = default, EventHandler<InstallerProgressChangedEventArgs>? minecraftProgess = null,
+        CancellationToken cancellationToken = default, EventHandler<InstallerProgressChangedEventArgs>? minecraftProgress = null,
         EventHandler<CmlLib.Core.ByteProgress>? byteProgress = null);
 
     /// <summary>
