@@ -122,7 +122,7 @@ namespace SerenityCore.Services
 
             try
             {
-                DownloadResult result = await _retryPolicy.ExecuteAsync(
+                return await _retryPolicy.ExecuteAsync(
                     async token =>
                     {
                         // Each retry attempt starts from an empty temp file, so bytes from a
@@ -275,8 +275,6 @@ namespace SerenityCore.Services
                     },
                     $"download:{fileName}",
                     cancellationToken).ConfigureAwait(false);
-
-                return result;
             }
             catch (OperationCanceledException)
             {

@@ -18,31 +18,13 @@ namespace SerenityCore.Utilities.Helpers
                        ModrinthConnectionOptions modrinthConnectionOptions,
                        RetryPolicyOptions retryPolicyOptions) GetDefaultOptions()
         {
-            LauncherUpdateServiceOptions launcherUpdateServiceOptions =
-                LauncherUpdateServiceOptions.Default;
-
-            LauncherOptions launcherOptions =
-                LauncherOptions.Default;
-
-            GameOptions gameOptions =
-                GameOptions.Default;
-
-            ManifestServiceOptions manifestServiceOptions =
-                ManifestServiceOptions.Default;
-
-            ModrinthConnectionOptions modrinthConnectionOptions =
-                ModrinthConnectionOptions.Default;
-
-            RetryPolicyOptions retryPolicyOptions =
-                RetryPolicyOptions.Default;
-
             return (
-                launcherUpdateServiceOptions,
-                launcherOptions,
-                gameOptions,
-                manifestServiceOptions,
-                modrinthConnectionOptions,
-                retryPolicyOptions
+                LauncherUpdateServiceOptions.Default,
+                LauncherOptions.Default,
+                GameOptions.Default,
+                ManifestServiceOptions.Default,
+                ModrinthConnectionOptions.Default,
+                RetryPolicyOptions.Default
             );
         }
     }

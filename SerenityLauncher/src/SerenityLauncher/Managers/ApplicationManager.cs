@@ -202,12 +202,10 @@ public sealed class ApplicationManager : IAsyncStartable, IApplicationState
   {
     _logger.LogDebug("Downloading manifest.");
 
-    var downloadedModel = await _manifestService
+    _localManifest = await _manifestService
           .GetSerenityManifestAsync(cancellation)
           .AsUniTask()
           .AttachExternalCancellation(cancellation);
-
-    _localManifest = downloadedModel;
 
     if (_localManifest is null)
     {
